@@ -566,6 +566,21 @@ namespace DeviceConnector.Backup
                         }
                     }
                     break;
+                case ExcuteEnum.EXCUTE_BACKUP:
+                    {
+                        Directory.CreateDirectory(Path.Combine(this._backupPath, this._targetUUID));
+                        if (isfull)
+                        {
+                            opts = new Dictionary<string, object>();
+                            opts["ForceFullBackup"] = true;
+                        }
+                        if (!mobilebackup2_send_request("Backup", this._targetUUID, SourceUUID, opts))
+                        {
+                            Excute = ExcuteEnum.EXCUTE_LEAVE;
+                            break;
+                        }
+                    }
+                    break;
                 case ExcuteEnum.EXCUTE_RESTORE:
                     {
                         if (!mb2_status_check_snapshot_state(this._backupPath, SourceUUID, "finished"))
@@ -763,8 +778,8 @@ namespace DeviceConnector.Backup
                                         string toFile = moveValue as string;
                                         if (!String.IsNullOrEmpty(toFile))
                                         {
-                                            string newToFile = System.IO.Path.Combine(this._backupPath, toFile.Replace("/", "\\"));
-                                            string fromPath = System.IO.Path.Combine(this._backupPath, ((string)moveKey).Replace("/", "\\"));
+                                            string newToFile = System.IO.Path.Combine(this._backupPath, toFile.Replace('/', Path.DirectorySeparatorChar));
+                                            string fromPath = System.IO.Path.Combine(this._backupPath, ((string)moveKey).Replace('/', Path.DirectorySeparatorChar));
 
                                             if (File.Exists(newToFile))
                                             {
@@ -1238,11 +1253,11 @@ namespace DeviceConnector.Backup
             string _fullname = "";
             if (IsExcuteRestore)
             {
-                _fullname = Path.Combine(backupDir, path.Replace("/", "\\"));
+                _fullname = Path.Combine(backupDir, path.Replace('/', Path.DirectorySeparatorChar));
             }
             else
             {
-                _fullname = Path.Combine(backupDir, path.Replace("/", "\\"));
+                _fullname = Path.Combine(backupDir, path.Replace('/', Path.DirectorySeparatorChar));
             }
             long _fullnameLenth = 0;
             int _maxLength = 32768;
@@ -1420,7 +1435,7 @@ namespace DeviceConnector.Backup
                     break;//退出循环
                 }
 
-                localfilename = Path.Combine(backupdir, devicefilename.Replace("/", "\\"));
+                localfilename = Path.Combine(backupdir, devicefilename.Replace('/', Path.DirectorySeparatorChar));
 
                 bool isBackBool = false;
                 if (this.CheckBackupType(this._backupTypeEnum, filename) || this.CheckBackupType(this._backupTypeEnum, localfilename))
@@ -1674,7 +1689,7 @@ namespace DeviceConnector.Backup
 
             string path = "";
             List<string> paths = new List<string>();
-            path = Path.Combine(backupDir, dirname.Replace("/", "\\"));
+            path = Path.Combine(backupDir, dirname.Replace('/', Path.DirectorySeparatorChar));
             paths.Add(path);
             // path exists and is a directory, try to open it 
             Dictionary<string, Object> result_dict = new Dictionary<string, Object>();
@@ -1745,7 +1760,7 @@ namespace DeviceConnector.Backup
             {
                 dirname = (string)node_tmp;
             }
-            string newpath = Path.Combine(backupDir, dirname.Replace("/", "\\"));
+            string newpath = Path.Combine(backupDir, dirname.Replace('/', Path.DirectorySeparatorChar));
             // Build absolute path to the new directory and create it.
             try
             {
