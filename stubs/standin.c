@@ -376,8 +376,9 @@ static int64_t receive_status(int fd, plist_t *value)
     plist_t message = receive_plist(fd);
     if (is_message(message, "DLMessageStatusResponse"))
         plist_get_uint_val(plist_array_get_item(message, 1), &code);
+    plist_t item = plist_array_get_item(message, 3);
     if (value != NULL)
-        *value = plist_copy(plist_array_get_item(message, 3));
+        *value = item != NULL ? plist_copy(item) : NULL;
     plist_free(message);
     return (int64_t)code;
 }
