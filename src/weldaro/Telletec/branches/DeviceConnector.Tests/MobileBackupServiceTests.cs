@@ -23,11 +23,13 @@ namespace DeviceConnector.Tests
         const string Notes = "HomeDomain/Library/Notes/notes.txt";
         const string ChatStorage = "AppDomain-net.whatsapp.WhatsApp/Documents/ChatStorage.sqlite";
 
-        static readonly Dictionary<string, string> PhoneFiles = new Dictionary<string, string>
+        const string Memo = "MediaDomain/Media/Recordings/memo.m4a";
+
+        static readonly Dictionary<string, byte[]> PhoneFiles = new Dictionary<string, byte[]>
         {
-            { Notes, "Call the plumber on Monday." },
-            { ChatStorage, "SQLite format 3: Alice: see you at eight" },
-            { "MediaDomain/Media/Recordings/memo.m4a", "voice memo" }
+            { Notes, Encoding.UTF8.GetBytes("Call the plumber on Monday.") },
+            { ChatStorage, Encoding.UTF8.GetBytes("SQLite format 3: Alice: see you at eight") },
+            { Memo, Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray() }
         };
 
         static readonly string PhoneFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("IPHONE_STANDIN"));
@@ -45,11 +47,11 @@ namespace DeviceConnector.Tests
             {
                 Directory.Delete(PhoneFolder, true);
             }
-            foreach (KeyValuePair<string, string> file in PhoneFiles)
+            foreach (KeyValuePair<string, byte[]> file in PhoneFiles)
             {
                 string path = Path.Combine(PhoneFolder, "files", file.Key);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, file.Value);
+                File.WriteAllBytes(path, file.Value);
             }
             Dictionary<string, object> device = new Dictionary<string, object>();
             device["UniqueDeviceID"] = Udid;
@@ -99,9 +101,9 @@ namespace DeviceConnector.Tests
 
             Assert.True(service.MobileBackup2(ExcuteEnum.EXCUTE_BACKUP, this._backupFolder, null, full));
 
-            foreach (KeyValuePair<string, string> file in PhoneFiles)
+            foreach (KeyValuePair<string, byte[]> file in PhoneFiles)
             {
-                Assert.Equal(file.Value, File.ReadAllText(this.BackupFile(file.Key)));
+                Assert.Equal(file.Value, File.ReadAllBytes(this.BackupFile(file.Key)));
             }
             Assert.True(complete);
             Assert.Equal(progress.OrderBy(value => value), progress);
@@ -118,8 +120,8 @@ namespace DeviceConnector.Tests
 
             Assert.True(service.MobileBackup2(ExcuteEnum.EXCUTE_BACKUP, this._backupFolder, null, false, BackupTypeEnum.WhatsApp));
 
-            Assert.Equal(PhoneFiles[ChatStorage], File.ReadAllText(this.BackupFile(ChatStorage)));
-            Assert.Equal("", File.ReadAllText(this.BackupFile(Notes)));
+            Assert.Equal(PhoneFiles[ChatStorage], File.ReadAllBytes(this.BackupFile(ChatStorage)));
+            Assert.Empty(File.ReadAllBytes(this.BackupFile(Notes)));
         }
 
         [Fact]
@@ -140,11 +142,12 @@ namespace DeviceConnector.Tests
         }
 
         [Fact]
-        public void Restore_BringsAFileEditedInTheBackupBackToThePhone()
+        public void Restore_WritesTheBackupWithAnEditedFileBackToThePhone()
         {
             iPhone iphone = ConnectPhone("12.4");
             StartService(iphone).MobileBackup2(ExcuteEnum.EXCUTE_BACKUP, this._backupFolder, null, false);
             File.WriteAllText(this.BackupFile(Notes), "Edited in the backup.");
+            Directory.Delete(Path.Combine(PhoneFolder, "files"), true);
             MobileBackupService service = StartService(iphone);
             bool? complete = null;
             service.RestoreCompleteEvent += value => complete = value;
@@ -153,6 +156,7 @@ namespace DeviceConnector.Tests
 
             Assert.True(complete);
             Assert.Equal("Edited in the backup.", File.ReadAllText(Path.Combine(PhoneFolder, "files", Notes)));
+            Assert.Equal(PhoneFiles[Memo], File.ReadAllBytes(Path.Combine(PhoneFolder, "files", Memo)));
         }
 
         [Fact]
