@@ -638,10 +638,8 @@ static int enable_cloud_backup(plist_t request, plist_t info, char **description
 {
     char path[4096], *xml = NULL;
     uint32_t length = 0;
-    plist_t state = plist_dict_get_item(request, "CloudBackupState");
-    if (state == NULL)
-        state = plist_dict_get_item(plist_dict_get_item(request, "Options"), "CloudBackupState");
-    plist_dict_set_item(info, "CloudBackupState", plist_new_bool(plist_get_node_type(state) == PLIST_BOOLEAN && plist_bool_val_is_true(state)));
+    plist_t holder = plist_dict_get_item(request, "CloudBackupState") != NULL ? request : plist_dict_get_item(request, "Options");
+    plist_dict_set_item(info, "CloudBackupState", plist_new_bool(info_bool(holder, "CloudBackupState")));
     plist_to_xml(info, &xml, &length);
     phone_path(path, sizeof(path), "device.plist");
     int ok = write_file(path, xml, length);
