@@ -10,7 +10,7 @@ namespace DeviceConnector.Example
     ///   backup &lt;folder&gt; [ALL|WhatsApp|LINE|Kik|Viber] [full]
     ///   restore &lt;folder&gt; [password]
     ///   info &lt;folder&gt;
-    ///   cloud
+    ///   cloud on|off
     /// </summary>
     class Program
     {
@@ -21,6 +21,7 @@ namespace DeviceConnector.Example
             string folder = args.Length > 1 ? args[1] : null;
             BackupTypeEnum type = BackupTypeEnum.ALL;
             bool full = false;
+            bool cloud = args.Length > 1 && args[1] == "on";
             switch (job)
             {
                 case "backup":
@@ -43,11 +44,11 @@ namespace DeviceConnector.Example
                 case "info":
                     excute = ExcuteEnum.EXCUTE_INFO;
                     break;
-                case "cloud":
+                case "cloud" when cloud || folder == "off":
                     excute = ExcuteEnum.EXCUTE_CLOUD;
                     break;
                 default:
-                    Console.WriteLine("usage: backup <folder> [ALL|WhatsApp|LINE|Kik|Viber] [full] | restore <folder> [password] | info <folder> | cloud");
+                    Console.WriteLine("usage: backup <folder> [ALL|WhatsApp|LINE|Kik|Viber] [full] | restore <folder> [password] | info <folder> | cloud on|off");
                     return 2;
             }
 
@@ -70,6 +71,10 @@ namespace DeviceConnector.Example
             if (excute == ExcuteEnum.EXCUTE_RESTORE && args.Length > 2)
             {
                 service.BackupPassword = args[2];
+            }
+            if (excute == ExcuteEnum.EXCUTE_CLOUD)
+            {
+                service.CloudBackupState = cloud;
             }
 
             bool completed = excute == ExcuteEnum.EXCUTE_INFO || excute == ExcuteEnum.EXCUTE_CLOUD;

@@ -173,14 +173,19 @@ namespace DeviceConnector.Tests
         }
 
         [Fact]
-        public void Cloud_SetsTheCloudBackupStateOnThePhone()
+        public void Cloud_TurnsCloudBackupOnAndOff()
         {
-            MobileBackupService service = StartService(ConnectPhone("12.4"));
+            iPhone iphone = ConnectPhone("12.4");
+            foreach (bool state in new[] { true, false })
+            {
+                MobileBackupService service = StartService(iphone);
+                service.CloudBackupState = state;
 
-            Assert.True(service.MobileBackup2(ExcuteEnum.EXCUTE_CLOUD, null, null, false));
+                Assert.True(service.MobileBackup2(ExcuteEnum.EXCUTE_CLOUD, null, null, false));
 
-            Dictionary<string, object> device = (Dictionary<string, object>)PListReadWrite.readPlist(Path.Combine(PhoneFolder, "device.plist"));
-            Assert.Equal(false, device["CloudBackupState"]);
+                Dictionary<string, object> device = (Dictionary<string, object>)PListReadWrite.readPlist(Path.Combine(PhoneFolder, "device.plist"));
+                Assert.Equal(state, device["CloudBackupState"]);
+            }
         }
 
         [Fact]

@@ -142,6 +142,32 @@ namespace DeviceConnector.Backup
             }
         }
 
+        bool _cloudBackupState = false;
+        /// <summary>
+        /// 是否开启云备份
+        /// </summary>
+        public bool CloudBackupState
+        {
+            get
+            {
+                return this._cloudBackupState;
+            }
+            set
+            {
+                this._cloudBackupState = value;
+                if (this._cloudBackupState)
+                {
+                    this._restoreFlags |= 1024;
+                    this._restoreFlags &= -2049;
+                }
+                else
+                {
+                    this._restoreFlags |= 2048;
+                    this._restoreFlags &= -1025;
+                }
+            }
+        }
+
         string _backupPassword;
         /// <summary>
         /// 还原时备份密码
