@@ -21,7 +21,6 @@ namespace DeviceConnector.Example
             string folder = args.Length > 1 ? args[1] : null;
             BackupTypeEnum type = BackupTypeEnum.ALL;
             bool full = false;
-            bool cloud = args.Length > 1 && args[1] == "on";
             switch (job)
             {
                 case "backup":
@@ -44,7 +43,7 @@ namespace DeviceConnector.Example
                 case "info":
                     excute = ExcuteEnum.EXCUTE_INFO;
                     break;
-                case "cloud" when cloud || folder == "off":
+                case "cloud" when folder == "on" || folder == "off":
                     excute = ExcuteEnum.EXCUTE_CLOUD;
                     break;
                 default:
@@ -74,7 +73,7 @@ namespace DeviceConnector.Example
             }
             if (excute == ExcuteEnum.EXCUTE_CLOUD)
             {
-                service.CloudBackupState = cloud;
+                service.CloudBackupState = folder == "on";
             }
 
             bool completed = excute == ExcuteEnum.EXCUTE_INFO || excute == ExcuteEnum.EXCUTE_CLOUD;
