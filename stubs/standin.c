@@ -10,7 +10,8 @@
  *
  * The phone's com.apple.mobilebackup2 service is a thread at the far end of a socketpair that
  * speaks the DeviceLink protocol: it backs files/ up into the computer's folder, restores a
- * backup folder into files/, lists a backup for Info and keeps CloudBackupState in device.plist.
+ * backup folder into files/ (with RemoveItemsNotRestored, deleting the files the backup lacks),
+ * lists a backup for Info and keeps CloudBackupState in device.plist.
  */
 #include <arpa/inet.h>
 #include <dirent.h>
@@ -587,7 +588,24 @@ static int receive_files(int fd, char **description)
     return failed;
 }
 
-static int restore(int fd, const char *source, char **description)
+/* RemoveItemsNotRestored: deletes the phone's files that are not among the restored ones. */
+static void remove_items_not_restored(const char *source, const list *restored)
+{
+    char files_folder[4096], path[4096];
+    list files = { 0 };
+    phone_path(files_folder, sizeof(files_folder), "files");
+    find_files(files_folder, "", &files);
+    for (size_t i = 0; i < files.count; i++) {
+        snprintf(path, sizeof(path), "%s/%s", source, files.items[i]);
+        if (!list_contains(restored, path)) {
+            snprintf(path, sizeof(path), "%s/%s", files_folder, files.items[i]);
+            unlink(path);
+        }
+    }
+    list_free(&files);
+}
+
+static int restore(int fd, plist_t request, const char *source, char **description)
 {
     list files = { 0 };
     if (!find_backup_files(fd, source, 1, &files)) {
@@ -598,12 +616,16 @@ static int restore(int fd, const char *source, char **description)
     plist_t paths = plist_new_array();
     for (size_t i = 0; i < files.count; i++)
         plist_array_append_item(paths, plist_new_string(files.items[i]));
-    list_free(&files);
-    if (!send_plist(fd, array_of("DLMessageDownloadFiles", paths, plist_new_real(0.0), NULL)))
+    if (!send_plist(fd, array_of("DLMessageDownloadFiles", paths, plist_new_real(0.0), NULL))) {
+        list_free(&files);
         return 1;
+    }
     int failed = receive_files(fd, description);
     if (receive_status(fd, NULL) != 0 && failed == 0)
         failed = 1;
+    if (failed == 0 && info_bool(plist_dict_get_item(request, "Options"), "RemoveItemsNotRestored"))
+        remove_items_not_restored(source, &files);
+    list_free(&files);
     if (failed > 0 && *description == NULL)
         *description = strdup("The computer did not send the backup's files.");
     return failed > 0 ? 1 : 0;
@@ -708,7 +730,7 @@ static void *phone_main(void *arg)
         else if (strcmp(name, "Backup") == 0)
             code = backup(fd, request, info, target, &description);
         else if (strcmp(name, "Restore") == 0)
-            code = restore(fd, source != NULL ? source : target, &description);
+            code = restore(fd, request, source != NULL ? source : target, &description);
         else if (strcmp(name, "Info") == 0) {
             content = backup_contents(fd, source != NULL ? source : target);
             code = 0;
