@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Claunia.PropertyList;
 using DeviceConnector;
 using DeviceConnector.Backup;
@@ -148,6 +149,9 @@ namespace DeviceConnector.Tests
             StartService(iphone).MobileBackup2(ExcuteEnum.EXCUTE_BACKUP, this._backupFolder, null, false);
             File.WriteAllText(this.BackupFile(Notes), "Edited in the backup.");
             Directory.Delete(Path.Combine(PhoneFolder, "files"), true);
+            string added = Path.Combine(PhoneFolder, "files", "HomeDomain/Library/Notes/added.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(added));
+            File.WriteAllText(added, "Written after the backup.");
             MobileBackupService service = StartService(iphone);
             bool? complete = null;
             service.RestoreCompleteEvent += value => complete = value;
@@ -155,8 +159,31 @@ namespace DeviceConnector.Tests
             Assert.True(service.MobileBackup2(ExcuteEnum.EXCUTE_RESTORE, this._backupFolder, null, false));
 
             Assert.True(complete);
-            Assert.Equal("Edited in the backup.", File.ReadAllText(Path.Combine(PhoneFolder, "files", Notes)));
+            string notes = Path.Combine(PhoneFolder, "files", Notes);
+            Assert.Equal("Edited in the backup.", File.ReadAllText(notes));
             Assert.Equal(PhoneFiles[Memo], File.ReadAllBytes(Path.Combine(PhoneFolder, "files", Memo)));
+            Assert.True(File.Exists(added));
+            File.Delete(notes);
+            Directory.CreateDirectory(notes);
+            Assert.False(StartService(iphone).MobileBackup2(ExcuteEnum.EXCUTE_RESTORE, this._backupFolder, null, false));
+        }
+
+        [Fact]
+        public void StopBackupService_DuringABackup_EndsTheBackupAsFailed()
+        {
+            MobileBackupService service = StartService(ConnectPhone("12.4"));
+            service.ProgressValueEvent += value =>
+            {
+                if (value == 100)
+                {
+                    service.StopBackupService();
+                }
+            };
+
+            Task<bool> backup = Task.Run(() => service.MobileBackup2(ExcuteEnum.EXCUTE_BACKUP, this._backupFolder, null, false));
+
+            Assert.True(backup.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(backup.Result);
         }
 
         [Fact]

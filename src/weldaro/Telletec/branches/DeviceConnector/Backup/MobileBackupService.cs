@@ -621,13 +621,13 @@ namespace DeviceConnector.Backup
                         }
                         opts = new Dictionary<string, object>();
                         opts["RestoreSystemFiles"] = Convert.ToBoolean(RestoreFlags & 2);
-                        opts["RestoreShouldReboot"] = true;
+                        opts["RestoreShouldReboot"] = Convert.ToBoolean(RestoreFlags & 4);
                         if (0 == (RestoreFlags & 8))
                         {
                             opts["RestoreDontCopyBackup"] = true;
                         }
                         opts["RestorePreserveSettings"] = (RestoreFlags & 16) != 0 ? false : true;
-                        opts["RemoveItemsNotRestored"] = true;
+                        opts["RemoveItemsNotRestored"] = Convert.ToBoolean(RestoreFlags & 32);
                         if (!string.IsNullOrEmpty(BackupPassword))
                         {
                             opts["Password"] = this.BackupPassword;
@@ -1059,7 +1059,6 @@ namespace DeviceConnector.Backup
                         }
                     }
                 } while (!this.QuitFlag);
-                isSuccess = true;
 
                 this.StopBackupService();
                 switch (Excute)
@@ -1684,6 +1683,10 @@ namespace DeviceConnector.Backup
                     }
                     filename = Encoding.UTF8.GetString(filenamebyte2);
                     break;
+                }
+                else
+                {
+                    return null;
                 }
             }
             return filename;
