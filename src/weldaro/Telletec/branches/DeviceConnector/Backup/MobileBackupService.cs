@@ -867,13 +867,13 @@ namespace DeviceConnector.Backup
 
                                     if (!String.IsNullOrEmpty(removeAbPath))
                                     {
-                                        string RifleName = "";
+                                        string fileName = "";
                                         bool IsDelect = false;
                                         if (removeAbPath.StartsWith("/"))
                                         {
-                                            RifleName = removeAbPath.Substring(1);
+                                            fileName = removeAbPath.Substring(1);
                                         }
-                                        if (!string.IsNullOrEmpty(RifleName) && RifleName == "Manifest.mbdx")
+                                        if (!string.IsNullOrEmpty(fileName) && fileName == "Manifest.mbdx")
                                         {
                                             IsDelect = true;
                                         }
@@ -2371,7 +2371,7 @@ namespace DeviceConnector.Backup
 
         protected object ReadXMLReply()
         {
-            object _xGima = null;
+            object received = null;
             byte[] lenBytes = new byte[4];
             if (DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, lenBytes, 4) != 4)
             {
@@ -2424,15 +2424,15 @@ namespace DeviceConnector.Backup
 
                 try
                 {
-                    _xGima = PListReadWrite.readPlist(recv_buffer);
+                    received = PListReadWrite.readPlist(recv_buffer);
                 }
                 catch
                 {
-                    _xGima = null;
+                    received = null;
                 }
                 recv_buffer = null;
             }
-            return _xGima;
+            return received;
         }
 
 
@@ -2467,7 +2467,7 @@ namespace DeviceConnector.Backup
 
         protected byte[] ReceiveRawData()
         {
-            byte[] _xGima = null;
+            byte[] received = null;
             byte[] lenBytes = new byte[4];
             if (DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, lenBytes, 4) != 4)
             {
@@ -2513,9 +2513,9 @@ namespace DeviceConnector.Backup
 
                     recv_buffer = bufferbyte.ToArray();
                 }
-                _xGima = recv_buffer;
+                received = recv_buffer;
             }
-            return _xGima;
+            return received;
         }
 
         protected bool SendRaw(byte[] data, long length)
@@ -2542,19 +2542,19 @@ namespace DeviceConnector.Backup
             {
                 return null;
             }
-            byte[] _xGima = null;
+            byte[] received = null;
             int length_received = 0;
             try
             {
-                _xGima = new byte[length];
+                received = new byte[length];
                 System.Threading.Thread.Sleep(1);
-                length_received = DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, _xGima, length);
+                length_received = DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, received, length);
             }
             catch
             {
-                _xGima = null;
+                received = null;
             }
-            if (_xGima == null || _xGima.Length == 0 || length_received == 0)
+            if (received == null || received.Length == 0 || length_received == 0)
             {
                 return null;
             }
@@ -2567,14 +2567,14 @@ namespace DeviceConnector.Backup
                     {
                         for (int i = 0; i < length_received; i++)
                         {
-                            bufferbyte.Add(_xGima[i]);
+                            bufferbyte.Add(received[i]);
                         }
                     }
                     else
                     {
                         for (int i = 0; i < length; i++)
                         {
-                            bufferbyte.Add(_xGima[i]);
+                            bufferbyte.Add(received[i]);
                         }
                     }
 
@@ -2583,22 +2583,22 @@ namespace DeviceConnector.Backup
                         break;
                     }
                     length = length - length_received; 
-                    _xGima = null;
+                    received = null;
                     if (this._isStopService)
                     {
                         break;
                     }
-                    _xGima = new byte[length];
-                    length_received = DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, _xGima, length);
+                    received = new byte[length];
+                    length_received = DeviceConnector.iTunes.AppleMobileDeviceAPI.AMDServiceConnectionReceive(socket_fd, received, length);
                 }
                 while (length_received > 0);
 
 
-                _xGima = bufferbyte.ToArray();
+                received = bufferbyte.ToArray();
                 bufferbyte.Clear();
                 bufferbyte = null;
             } 
-            return _xGima;
+            return received;
         }
         private byte[] ReByte(byte[] SourceByte)
         {
