@@ -391,7 +391,7 @@ namespace DeviceConnector.Backup
             this.kCFTypeDictionaryKeyCallBacks = this._iphone.GetkCFTypeDictionaryKeyCallBacks();
             this.kCFTypeDictionaryValueCallBacks = this._iphone.GetkCFTypeDictionaryValueCallBacks();
             void* dictiocontains = (void*)iTunesAPI.CFDictionaryCreateMutable(0, 0, this.kCFTypeDictionaryKeyCallBacks, this.kCFTypeDictionaryValueCallBacks);
-            void* b = (void*)(*(long*)(void*)_iphone.GetkCFBooleanTrue());
+            void* b = (void*)(*(long*)_iphone.GetkCFBooleanTrue());
             iTunesAPI.CFDictionarySetValue(dictiocontains, (void*)iTunesAPI.StringToCFString("UnlockEscrowBag"), b);
             return dictiocontains;
         }
@@ -500,7 +500,6 @@ namespace DeviceConnector.Backup
                 infoPath = Path.Combine(Path.Combine(this._backupPath, SourceUUID), "Info.plist");
                 if (Excute == ExcuteEnum.EXCUTE_RESTORE)
                 {
-                    bool isExist = File.Exists(infoPath);
                     //如果是Restore，读Manifest文件，判断备份操作是不是被加密了
                     manifestPath = Path.Combine(Path.Combine(this._backupPath, SourceUUID), "Manifest.plist");
                     if (!File.Exists(manifestPath))
@@ -781,12 +780,6 @@ namespace DeviceConnector.Backup
                         {
                             this.mb2_set_overall_progress_from_message(rcMessage, dlMessage);
                             Dictionary<string, Object> moves = rcMessage[1] != null ? rcMessage[1] as Dictionary<string, Object> : null;
-                            if (moves != null)
-                            {
-                                IEnumerable<string> movefile = moves.Keys as IEnumerable<string>;
-                                int cnt = movefile != null ? movefile.Count() : 0;
-                            }
-
                             errcode = 0;
                             errdesc = null;
                             object moveKey = null;
@@ -1612,7 +1605,7 @@ namespace DeviceConnector.Backup
                 {
                     if (fs != null)
                     {
-                        ((IDisposable)fs).Dispose();
+                        fs.Dispose();
                     }
                 }
             }
@@ -2354,7 +2347,7 @@ namespace DeviceConnector.Backup
                 int offset = 0;
                 while (true)
                 {
-                    Byte currentByte = (Byte)Marshal.ReadByte(ptr, offset);
+                    Byte currentByte = Marshal.ReadByte(ptr, offset);
                     if (currentByte == 0x00)
                         break;
                     list.Add(currentByte);
